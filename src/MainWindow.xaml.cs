@@ -356,6 +356,7 @@ namespace customsg2bclientWpfTestApplication
 			// the index is -1 and the list access throws, which the callers' catch blocks report.
 			client.connector.SSLCert = this.GetCertificates().Where(n => n.Extensions.KeyUsage.KeyEncipherment).ToList()[this.comboBoxSSLCertificate.SelectedIndex];
 			client.connector.doSetServiceData(url.Scheme, url.Host, url.Port.ToString(), url.AbsolutePath);
+			client.connector.doSetProxyData((this.checkBoxUseProxy.IsChecked ?? false) ? this.textBoxProxyUrl.Text : "", this.textBoxProxyUsr.Text, this.passwordBoxProxyPwd.Password);
 			// SelectedItem is null until an App Id is chosen, so ToString throws here and the
 			// error shows in the message box.
 			client.connector.doSetTraderData(appdata.TraderId, this.comboBoxAppId.SelectedItem.ToString(), appdata.TraderAppId);
