@@ -145,8 +145,15 @@ namespace customsg2bclientWpfTestApplication
 				return;
 			// Clearing Items sets SelectedIndex to -1 and raises this event, which the guard above
 			// skips. Otherwise the combo index plus one is passed, as in buttonGetSlots_Click.
-			client.certificateManager.SetActiveSlot((sender as ComboBox).SelectedIndex + 1);
-			ShowActiveSlotStatus();
+			try
+			{
+				client.certificateManager.SetActiveSlot((sender as ComboBox).SelectedIndex + 1);
+				ShowActiveSlotStatus();
+			}
+			catch (Exception ex)
+			{
+				this.ShowExceptionData(ex);
+			}
 		}
 
 		private void buttonLogin_Click(object sender, RoutedEventArgs e)
@@ -178,9 +185,16 @@ namespace customsg2bclientWpfTestApplication
 
 		private void buttonLogOut_Click(object sender, RoutedEventArgs e)
 		{
-			client.certificateManager.LogoutFromCertStorage();
-			ShowActiveSlotStatus();
-			ShowStorageStatus();
+			try
+			{
+				client.certificateManager.LogoutFromCertStorage();
+				ShowActiveSlotStatus();
+				ShowStorageStatus();
+			}
+			catch (Exception ex)
+			{
+				this.ShowExceptionData(ex);
+			}
 		}
 
 		private void buttonCloseSession_Click(object sender, RoutedEventArgs e)
@@ -264,14 +278,21 @@ namespace customsg2bclientWpfTestApplication
 
 		private void buttonSign_Click(object sender, RoutedEventArgs e)
 		{
-			client.signer.Signingcert = this.signingcert;
-			// An indeterminate checkbox counts as not test mode.
-			client.signer.Testmode = this.checkBoxTestMode.IsChecked ?? false;
-			var finputfile = this.textBoxFileToSign.Text;
-			// The signed copy goes next to the input with "_Signed" added before the extension.
-			// For example, C:\docs\a.xml becomes C:\docs\a_Signed.xml.
-			var foutfile = Path.Combine(Path.GetDirectoryName(finputfile), "" + Path.GetFileNameWithoutExtension(finputfile) + "_Signed" + Path.GetExtension(finputfile));
-			client.signer.Signg2bDocument(finputfile, foutfile);
+			try
+			{
+				client.signer.Signingcert = this.signingcert;
+				// An indeterminate checkbox counts as not test mode.
+				client.signer.Testmode = this.checkBoxTestMode.IsChecked ?? false;
+				var finputfile = this.textBoxFileToSign.Text;
+				// The signed copy goes next to the input with "_Signed" added before the extension.
+				// For example, C:\docs\a.xml becomes C:\docs\a_Signed.xml.
+				var foutfile = Path.Combine(Path.GetDirectoryName(finputfile), "" + Path.GetFileNameWithoutExtension(finputfile) + "_Signed" + Path.GetExtension(finputfile));
+				client.signer.Signg2bDocument(finputfile, foutfile);
+			}
+			catch (Exception ex)
+			{
+				this.ShowExceptionData(ex);
+			}
 		}
 
 
@@ -522,14 +543,21 @@ namespace customsg2bclientWpfTestApplication
 
 		private void buttonSendDocument_Copy_Click(object sender, RoutedEventArgs e)
 		{
-			// If the path does not exist, nothing is sent and nothing is shown.
-			if (File.Exists(this.textBoxFileToSend.Text))
+			try
 			{
-				// The whole file is read into memory before the connector is configured.
-				var fs = new System.IO.MemoryStream(System.IO.File.ReadAllBytes(this.textBoxFileToSend.Text));
-				this.ConnectorSetup();
-				this.client.connector.dosendDocument(fs);
-				this.PopulateTextBoxes();
+				// If the path does not exist, nothing is sent and nothing is shown.
+				if (File.Exists(this.textBoxFileToSend.Text))
+				{
+					// The whole file is read into memory before the connector is configured.
+					var fs = new System.IO.MemoryStream(System.IO.File.ReadAllBytes(this.textBoxFileToSend.Text));
+					this.ConnectorSetup();
+					this.client.connector.dosendDocument(fs);
+					this.PopulateTextBoxes();
+				}
+			}
+			catch (Exception ex)
+			{
+				this.ShowExceptionData(ex);
 			}
 		}
 	}
