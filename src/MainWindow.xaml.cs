@@ -247,7 +247,6 @@ namespace customsg2bclientWpfTestApplication
 
 		private void buttonGetSigningCertificates_Click(object sender, RoutedEventArgs e)
 		{
-			var currentstorage = client.certificateManager.GetStorage();
 			var certificates = GetCertificates().Where(n => n.Extensions.KeyUsage.NonRepudiation);
 			this.comboBoxSigningCertificate.Items.Clear();
 			foreach (var certificate in certificates)
@@ -385,7 +384,6 @@ namespace customsg2bclientWpfTestApplication
 
 		private void buttonGetSSLCertificate_Click(object sender, RoutedEventArgs e)
 		{
-			var currentstorage = client.certificateManager.GetStorage();
 			var certificates = GetCertificates().Where(n => n.Extensions.KeyUsage.KeyEncipherment);
 			this.comboBoxSSLCertificate.Items.Clear();
 			foreach (var certificate in certificates)
