@@ -285,7 +285,7 @@ namespace customsg2bclientWpfTestApplication
 				var finputfile = this.textBoxFileToSign.Text;
 				// The signed copy goes next to the input with "_Signed" added before the extension.
 				// For example, C:\docs\a.xml becomes C:\docs\a_Signed.xml.
-				var foutfile = Path.Combine(Path.GetDirectoryName(finputfile), "" + Path.GetFileNameWithoutExtension(finputfile) + "_Signed" + Path.GetExtension(finputfile));
+				var foutfile = Path.Combine(Path.GetDirectoryName(finputfile), Path.GetFileNameWithoutExtension(finputfile) + "_Signed" + Path.GetExtension(finputfile));
 				client.signer.Signg2bDocument(finputfile, foutfile);
 			}
 			catch (Exception ex)
